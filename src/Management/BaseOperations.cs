@@ -1,19 +1,19 @@
 using Newtonsoft.Json;
 using System;
 using System.Linq;
-using unitrends.rdr.common;
-using unitrends.rdr.domain.models;
-using unitrends.rdr.vmware;
+using zenmerio.rdr.common;
+using zenmerio.rdr.domain.models;
+using zenmerio.rdr.vmware;
 using System.Collections.Generic;
-using unitrends.rdr.domain.dtos;
+using zenmerio.rdr.domain.dtos;
 using rdrjob.Resources;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using unitrends.rdr.hyperv;
+using zenmerio.rdr.hyperv;
 using System.Text;
 using System.IO;
 using rdrjob.Rdrd;
-using unitrends.rdr.ueb;
+using zenmerio.rdr.ueb;
 using System.Threading.Tasks;
 
 namespace rdrjob.Management
@@ -331,7 +331,7 @@ namespace rdrjob.Management
                 // guest.
                 guest_password = credential.password.FromBase64();
             }
-            else if(_job.profile.server_type == ServerType.vmware)
+            else if(_job.profile.server.ServerType == ServerType.vmware)
             {
                 // Hyperv does not need credentials to operate guest
                 throw new Exception($"  [{vm.name}] VM GuestOS credentials are not configured to run reip or run tests inside the OS.");
@@ -373,7 +373,7 @@ namespace rdrjob.Management
                         }
 
                         return JobResult.Complete;
-                    },controlledTimes:2);
+                    },retries:2);
 
                     if (vmNode.Result != JobResult.Complete)
                         operationComplete = false;

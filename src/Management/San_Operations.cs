@@ -1,4 +1,3 @@
-using zenmerio.rdr.domain.common;
 using zenmerio.rdr.common;
 using zenmerio.rdr.domain.models;
 using zenmerio.rdr.ueb.models;

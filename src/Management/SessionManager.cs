@@ -7,7 +7,6 @@ using zenmerio.rdr.domain.models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using rdrjob.Resources;
-using rdrjob.Rdrd.Exceptions;
 using System.Dynamic;
 
 namespace rdrjob.Management

@@ -1,7 +1,6 @@
 using rdrjob.Extensions;
 using rdrjob.Resources;
 using zenmerio.rdr.common;
-using zenmerio.rdr.common.Events;
 using zenmerio.rdr.domain.models;
 using zenmerio.rdr.ueb.dtos;
 using System;
@@ -319,7 +318,7 @@ namespace rdrjob.Management
                             vm: vm
                         );
                     }, TaskCreationOptions.LongRunning)),
-                    parallelism: 1);
+                    forceNumber: 1);
 
                 // Succeeds when at least one VM passed, or when every VM was skipped (for example
                 // a production rerun where no VM still has a recovery point); a mix of skipped and

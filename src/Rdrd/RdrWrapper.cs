@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Net.Http;
 using zenmerio.rdr.common;
-using zenmerio.rdr.domain.infrastructure;
 using zenmerio.rdr.domain.models;
 using zenmerio.rdr.domain.dtos;
 
