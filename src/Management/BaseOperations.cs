@@ -171,7 +171,7 @@ namespace rdrjob.Management
                                         // CheckCompliance later reads this value as its
                                         // recovery-time actual, so it is only written when the
                                         // guest actions succeed.
-                                        vm.last_rt = Convert.ToInt64(DateTimeOffset.Now.Subtract(Program.StartTime).TotalMinutes);
+                                        vm.last_rt = (long)DateTimeOffset.Now.Subtract(Program.StartTime).TotalMinutes;
                                         vm.vm_state = VirtualMachineState.Available;
                                     }
                                     else

@@ -145,7 +145,7 @@ namespace rdrjob.Management
                 catch (Exception e)
                 {
                     Logger.Error(e, sourceFile, sourceMember, sourceLine);
-                    if (retries <= 0)
+                    if (retries < 0)
                     {
                         if (rethrow)
                             throw;
