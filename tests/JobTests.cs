@@ -109,13 +109,20 @@ namespace rdrjob.Tests
 
         static string Delete(HttpClient client, string path) => client.DeleteAsync(path).Result.Content.ReadAsStringAsync().Result.Trim('"');
 
+        /// <summary>A client of the job's control API, once the job is powering on its VM (a one-minute delay).</summary>
+        static HttpClient AtPowerOn(int jobId)
+        {
+            var client = new HttpClient { BaseAddress = new System.Uri($"http://localhost:{2000 + jobId}/") };
+            Rdrd.WaitFor(() => { try { return Get(client, "api/jobs/monitor").Contains("PowerOnVM"); } catch { return false; } }, "job did not reach PowerOn");
+            return client;
+        }
+
         [Fact]
         public void Pause_holds_the_job_at_its_next_step_until_resume()
         {
             var process = Rdrjob.Start("107 test");
-            using (var client = new HttpClient { BaseAddress = new System.Uri("http://localhost:2107/") })
+            using (var client = AtPowerOn(107))
             {
-                Rdrd.WaitFor(() => { try { return Get(client, "api/jobs/monitor").Contains("PowerOnVM"); } catch { return false; } }, "job did not reach PowerOn");
                 Assert.Equal("RUNNING", Get(client, "api/jobs/status"));
 
                 Get(client, "api/jobs/pause");
@@ -137,9 +144,8 @@ namespace rdrjob.Tests
         public void Cancel_posts_a_cancelled_session_and_exits_with_98()
         {
             var process = Rdrjob.Start("108 test");
-            using (var client = new HttpClient { BaseAddress = new System.Uri("http://localhost:2108/") })
+            using (var client = AtPowerOn(108))
             {
-                Rdrd.WaitFor(() => { try { return Get(client, "api/jobs/monitor").Contains("PowerOnVM"); } catch { return false; } }, "job did not reach PowerOn");
                 Assert.Equal("Job Cancelled", Delete(client, "api/jobs/cancel"));
             }
 
