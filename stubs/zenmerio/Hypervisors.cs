@@ -33,13 +33,7 @@ namespace zenmerio.rdr.vmware
 
         public string GetVmMorefByInstanceUuid(string name, string uuid) => Find(Inventory.Load().vms_by_instance_uuid, uuid, name);
 
-        public StandbyVm GetLastReplicaScriptVm(string name, int instance_id)
-        {
-            StandbyVm vm;
-            if (!Inventory.Load().standby_vms.TryGetValue(instance_id, out vm))
-                throw new Exception($"vCenter {_host}: no standby VM for {name} ({instance_id})");
-            return vm;
-        }
+        public StandbyVm GetLastReplicaScriptVm(string name, int instance_id) => Inventory.Load().Standby(instance_id, $"vCenter {_host}: {name}");
 
         public void PowerOn(string vm_ref, string name, bool isAppliance, int timeoutSec) => Act(vm_ref, $"PowerOn {name} appliance={isAppliance}");
 
@@ -113,13 +107,7 @@ namespace zenmerio.rdr.hyperv
 
         public HypervWrapper(string host) { _host = host; }
 
-        public StandbyVm GetLastReplicaScriptVm(string name, int instance_id)
-        {
-            StandbyVm vm;
-            if (!Inventory.Load().standby_vms.TryGetValue(instance_id, out vm))
-                throw new Exception($"Hyper-V {_host}: no standby VM for {name} ({instance_id})");
-            return vm;
-        }
+        public StandbyVm GetLastReplicaScriptVm(string name, int instance_id) => Inventory.Load().Standby(instance_id, $"Hyper-V {_host}: {name}");
 
         public void PowerOn(string vm_uuid, int timeoutSec) => Act(vm_uuid, "PowerOn");
 

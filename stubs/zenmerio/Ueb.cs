@@ -118,6 +118,14 @@ namespace zenmerio.rdr.ueb.models
             return JsonConvert.DeserializeObject<Inventory>(File.ReadAllText(path));
         }
 
+        public StandbyVm Standby(int instance_id, string what)
+        {
+            StandbyVm vm;
+            if (!standby_vms.TryGetValue(instance_id, out vm))
+                throw new Exception($"{what}: no standby VM for instance {instance_id}");
+            return vm;
+        }
+
         public static string RequireRef(string vm_ref, string what)
         {
             if (string.IsNullOrEmpty(vm_ref))
