@@ -190,5 +190,15 @@ namespace rdrjob.Tests
             Assert.NotEqual(0, run.ExitCode);
             Assert.Contains("Invalid Action", run.Output);
         }
+
+        [Fact]
+        public void No_arguments_is_refused_with_the_usage()
+        {
+            var run = Rdrjob.Run("");
+
+            Assert.NotEqual(0, run.ExitCode);
+            Assert.Contains("usage is: rdrjob <job_id> <operation>", run.Output);
+            Assert.DoesNotContain("exception inside UnhandledException handler", run.Output);
+        }
     }
 }

@@ -99,11 +99,11 @@ namespace zenmerio.rdr.common
 
         /// <summary>
         /// Stand-in for handing a record to elkcollect, the log collector, which can't be had: the
-        /// JSON is written under fileName into the log folder.
+        /// JSON is written under fileName into the log folder, or the working folder while no log is open.
         /// </summary>
         public static void Run_Elkcollect(string fileName, string json, string key)
         {
-            var path = Path.Combine(Path.GetDirectoryName(Logger.FileName), fileName);
+            var path = Logger.FileName == null ? fileName : Path.Combine(Path.GetDirectoryName(Logger.FileName), fileName);
             File.WriteAllText(path, json);
             Logger.Information($"elkcollect {key}: {path}");
         }
