@@ -7,21 +7,15 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using zenmerio.rdr.common;
-using zenmerio.rdr.domain.models;
+using zenmerio.rdr.domain.dtos;
 using zenmerio.rdr.ueb.dtos;
 using zenmerio.rdr.ueb.models;
 using zenmerio.rdr.vmware;
 
 namespace zenmerio.rdr.ueb.dtos
 {
-    public class UEBClient
-    {
-        public string Name { get; set; }
-        public string Ip { get; set; }
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public ServerType ServerType { get; set; }
-    }
+    /// <summary>A protected server as the appliance knows it: the same fields as the job's server.</summary>
+    public class UEBClient : ServerDto { }
 
     public class UEBVmwareCredential
     {
