@@ -120,12 +120,11 @@ namespace zenmerio.rdr.ueb.models
             return vm;
         }
 
-        public static string RequireRef(string vm_ref, string what)
+        public static void RequireRef(string vm_ref, string what)
         {
             if (string.IsNullOrEmpty(vm_ref))
                 throw new Exception($"{what}: empty VM reference");
             Logger.Information($"    {what} ({vm_ref})");
-            return vm_ref;
         }
     }
 }
