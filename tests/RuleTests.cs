@@ -72,6 +72,21 @@ namespace rdrjob.Tests
         }
 
         [Fact]
+        public void A_failure_or_warning_set_on_the_root_outlasts_passed_sub_steps()
+        {
+            Rdrd.EnsureStarted(); // EndSession posts the session
+            var session = SessionManager.GetInstance();
+            session.CreateNodeOnRoot(JobStepAction.StartIr).Result = JobResult.Passed;
+
+            session.SetToWarning();
+            session.EndRootNode();
+            Assert.Equal(JobResult.warning, session.RootResult);
+
+            session.OnExitError(1, "stopped");
+            Assert.Equal(JobResult.failed, session.RootResult);
+        }
+
+        [Fact]
         public void ControlExecution_maps_results_and_exceptions_onto_the_step()
         {
             var step = new JobStep();

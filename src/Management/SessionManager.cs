@@ -175,7 +175,10 @@ namespace rdrjob.Management
             string stepName = string.IsNullOrEmpty(customName) ? stepAction.GetStringValue() : customName;
 
             var child = new JobStep(stepName, stepAction, JobResult.running);
-            _rootNode.SubSteps.Add(child);
+            lock (_lock)
+            {
+                _rootNode.SubSteps.Add(child);
+            }
             return child;
         }
 
@@ -285,9 +288,11 @@ namespace rdrjob.Management
 
         private void UpdateStatusRootNode()
         {
-            // A cancelled root stays cancelled; any other root result, including warning set by
-            // SetToWarning, is overwritten by the result derived from the sub-steps.
-            _rootNode.Result = _rootNode.Result == JobResult.cancelled ? JobResult.cancelled : GetFinalResult;
+            // A cancelled or failed root (OnExitError) keeps its result, and a warning root
+            // (SetToWarning) is only raised by a failed or cancelled sub-step; any other root
+            // result is overwritten by the result derived from the sub-steps.
+            var subStepsResult = GetFinalResult;
+            _rootNode.Result = _rootNode.Result == JobResult.cancelled || _rootNode.Result == JobResult.failed || (_rootNode.Result == JobResult.warning && subStepsResult == JobResult.pass) ? _rootNode.Result : subStepsResult;
             _rootNode.EndTask();
             _rootNode.Description = string.IsNullOrEmpty(_rootNode.Description) ? Messages.infoJobFinish : _rootNode.Description;
         }
