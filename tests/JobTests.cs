@@ -101,6 +101,15 @@ namespace rdrjob.Tests
             Assert.Equal((int)JobStatus.Empty, (int)job["status"]);
             Assert.All(job["vms"], vm => Assert.False((bool)vm["is_failover"]));
         }
+
+        [Fact]
+        public void A_production_rerun_audits_a_replica_from_the_point_of_its_stored_backup()
+        {
+            var run = Rdrjob.Run(114, "failover");
+
+            Assert.Equal("pass", Rdrd.Session(114, "failover"));
+            Assert.Equal(JobResult.Passed, run.Steps().Step(JobStepAction.StartIr).Step("replica1144").Result);
+        }
     }
 
     public class ControlApi

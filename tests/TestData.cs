@@ -17,11 +17,11 @@ namespace rdrjob.Tests
         // 5 replica-script standby VM, 6 a VM that was never backed up.
         const string WirGuid = "00000000-0000-0000-0000-000000000003", ReplicaGuid = "00000000-0000-0000-0000-000000000004";
 
-        static object Vm(int id, string type, int instance, int bootOrder = 1, object[] ips = null, int credential = 1, int delay = 0) => new
+        static object Vm(int id, string type, int instance, int bootOrder = 1, object[] ips = null, int credential = 1, int delay = 0, string failover = null) => new
         {
             id, name = $"{type.ToLower()}{id}", vm_type = type, instance_id = instance, boot_order = bootOrder, is_poweron = true, delay,
             guest_os = type == "WIR" ? "Windows Server 2019" : "Debian Linux", guest_credential_id = credential,
-            memory_mb = 2048, num_cpu = 2, max_recovery_point = 2, vm_ips = ips ?? new object[0]
+            memory_mb = 2048, num_cpu = 2, max_recovery_point = 2, vm_ips = ips ?? new object[0], failover_id = failover
         };
 
         static readonly object[] Nic = { new { name = "eth0", ip_addr = "192.0.2.10", mask = "255.255.255.0", gateway = "192.0.2.1" } };
@@ -59,6 +59,7 @@ namespace rdrjob.Tests
             Job(110, 10, new[] { Vm(1101, "VM", 1) }, "ActivelyRecovering"),
             Job(111, 10, new[] { Vm(1111, "VM", 6), Vm(1112, "VM", 1, ips: Nic, credential: 0) }),
             Job(113, 10, new[] { Vm(1131, "VM", 1) }),
+            Job(114, 10, new[] { Vm(1144, "REPLICA", 4, failover: "401") }),
         };
 
         static object Inventory()

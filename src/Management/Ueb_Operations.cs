@@ -232,7 +232,7 @@ namespace rdrjob.Management
                                         replica_id = replica.replica_id;
                                         // Same refresh rule as for instant recovery: test always
                                         // takes the newest replica point, while production keeps
-                                        // an existing failover_id as the snapshot id.
+                                        // an existing failover_id and audits from its point.
                                         if (isTest || (!isTest && string.IsNullOrEmpty(vm.failover_id)))
                                         {
                                             var last_rp = GetUEB.GetLastReplica(replica.replica_id);
@@ -250,14 +250,13 @@ namespace rdrjob.Management
                                             DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
                                             vm.last_rp = time.AddSeconds(int.Parse(last_rp.timestamp));
 
-                                            // failover_id now holds the backup_id, not the
-                                            // snap_id. On a later production rerun the else branch
-                                            // passes this value as the snapshot id.
+                                            // failover_id holds the backup_id, not the snap_id;
+                                            // a later production rerun finds its point again.
                                             vm.failover_id = last_rp.backup_id.ToString();
                                         }
                                         else
                                         {
-                                            replica_snap_id = vm.failover_id;
+                                            replica_snap_id = replica.recovery_points.FirstOrDefault(p => p.backup_id.ToString() == vm.failover_id)?.snap_id;
                                         }
 
                                         if (replica_snap_id == null)
