@@ -58,9 +58,8 @@ namespace rdrjob
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             Thread.CurrentThread.Name = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
 
-            // Only zero args is rejected here; a single arg other than "version" reaches args[1]
-            // below and throws IndexOutOfRangeException.
-            if (args.Length == 0)
+            // Zero args, or a single arg other than "version", is rejected with the usage.
+            if (args.Length == 0 || (args.Length == 1 && !args[0].Equals("version")))
             {
                 throw new Exception("Invalid number of parameters, usage is: rdrjob <job_id> <operation>");
             }
@@ -93,9 +92,7 @@ namespace rdrjob
                 path = Path.Combine(Directory.GetCurrentDirectory(), "logs");
             }
 
-            // "hh" is a 12-hour clock, so runs twelve hours apart in the same minute get the same
-            // log file name.
-            string date = DateTime.Now.ToString("yyyy.MM.dd_hh.mm");
+            string date = DateTime.Now.ToString("yyyy.MM.dd_HH.mm");
             string fileName = "rdrjob_" + jobId + "_" + operation + "_" + date + ".log";
             Logger.Init(Path.Combine(path, fileName), false);
 

@@ -196,10 +196,10 @@ namespace rdrjob.Management
                 }
 
                 // Set final status power on node
-                if (oResults.Any(r => r == JobResult.Warning))
-                    node.Result = JobResult.Warning;
-                else if (oResults.Any(r => r == JobResult.Error))
+                if (oResults.Any(r => r == JobResult.Error))
                     node.Result = JobResult.Error;
+                else if (oResults.Any(r => r == JobResult.Warning))
+                    node.Result = JobResult.Warning;
                 else
                 {
                     node.Result = JobResult.Complete;
@@ -397,14 +397,15 @@ namespace rdrjob.Management
                 if (appTest.command == "clamav_scan.ps1" && (!clamavArchive.Exists || clamavArchive.Length < 20971520L))
                 {
                     Logger.Information($"     Clamav db not found, downloading...");
-                    var updateProcess = Process.Start(new ProcessStartInfo("/usr/bp/bin/rdr/apptests/tools/update_clamav_db.sh") { UseShellExecute = false, RedirectStandardInput = true });
-                    // WaitForExit takes milliseconds, so this waits up to 20 minutes. ExitCode is
-                    // then read even if the process has not exited.
-                    updateProcess.WaitForExit(1200000);
-                    if (updateProcess.ExitCode != 0)
-                        Logger.Information($"     Clamav db download failed, run manually command: /usr/bp/bin/rdr/apptests/tools/update_clamav_db.sh");
-                    else
-                        Logger.Information($"     Clamav db downloaded successfully.");
+                    using (var updateProcess = Process.Start(new ProcessStartInfo("/usr/bp/bin/rdr/apptests/tools/update_clamav_db.sh") { UseShellExecute = false, RedirectStandardInput = true }))
+                    {
+                        // WaitForExit takes milliseconds, so this waits up to 20 minutes. A script
+                        // still running then counts as a failed download.
+                        if (!updateProcess.WaitForExit(1200000) || updateProcess.ExitCode != 0)
+                            Logger.Information($"     Clamav db download failed, run manually command: /usr/bp/bin/rdr/apptests/tools/update_clamav_db.sh");
+                        else
+                            Logger.Information($"     Clamav db downloaded successfully.");
+                    }
                 }
 
                 Common.ControlExecution(vmNode, () =>

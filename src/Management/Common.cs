@@ -39,7 +39,7 @@ namespace rdrjob.Management
 
                         task.Wait();
 
-                        current++;
+                        Interlocked.Increment(ref current);
                         // Integer division rounds down: 3 of 8 done gives 300 / 8 = 37 percent.
                         currentStep.Progress = (int)((current * 100) / total);
                     });
