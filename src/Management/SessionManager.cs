@@ -84,10 +84,10 @@ namespace rdrjob.Management
             };
         }
 
-        public void OnExitError(int exitCode, string messsage)
+        public void OnExitError(int exitCode, string message)
         {
             _rootNode.Result = JobResult.failed;
-            _rootNode.Description = messsage;
+            _rootNode.Description = message;
             EndSession(false);
         }
 

@@ -22,7 +22,7 @@ namespace rdrjob.Management
         /// <summary>
         /// The job viewed as job_ueb; this is null when the job is some other subtype.
         /// </summary>
-        private job_ueb _jobSan
+        private job_ueb _jobUeb
         {
             get
             {
@@ -55,10 +55,10 @@ namespace rdrjob.Management
                 {
                     try
                     {
-                        var soUeb = GetUEB.GetUEBNetworks().FirstOrDefault(x => x.Id == _job.profile.appliance_network);
-                        if (soUeb != null)
+                        var uebNetwork = GetUEB.GetUEBNetworks().FirstOrDefault(x => x.Id == _job.profile.appliance_network);
+                        if (uebNetwork != null)
                         {
-                            uebIp = soUeb.Ip;
+                            uebIp = uebNetwork.Ip;
                         }
                     }
                     catch (Exception ex)
@@ -132,12 +132,12 @@ namespace rdrjob.Management
                                             if (!string.IsNullOrEmpty(vm.resource_pool_ref))
                                                 pool_ref = vm.resource_pool_ref;
 
-                                            var ds_ref = _job.profile.datastore_name;
+                                            var ds_name = _job.profile.datastore_name;
                                             if (!string.IsNullOrEmpty(vm.datastore_name))
-                                                ds_ref = vm.datastore_name;
+                                                ds_name = vm.datastore_name;
 
                                             vm.vm_ref = GetUEB.StartIR_Vim(uebIp, vm.instance_id, vm.failover_id,
-                                                _job.profile.host_ref, name, ds_ref, pool_ref, replica, IRTIMEOUTSEC);
+                                                _job.profile.host_ref, name, ds_name, pool_ref, replica, IRTIMEOUTSEC);
 
                                             Logger.Information(string.Format("  [{0}] StartIR completed as {1} - VM moref ({2})", vm.name, name, vm.vm_ref));
                                             break;
