@@ -220,7 +220,7 @@ namespace rdrjob
 
         public static void SetJobContinue()
         {
-            Status = Program.StatusTypes.RUNNING;
+            Status = StatusTypes.RUNNING;
             _flagPause = false;
         }
 

@@ -42,7 +42,7 @@ namespace rdrjob.Management
         /// <returns></returns>
         public bool ChangeStatus(JobStatus status)
         {
-            var m = $"Update job status to {status.ToString()}";
+            var m = $"Update job status to {status}";
             using (new BoxLogger(m))
             {
                 var node = SessionManager.GetInstance().CreateNodeOnRoot(JobStepAction.Other, m);
@@ -184,7 +184,7 @@ namespace rdrjob.Management
 
                                 return oResult;
                             },
-                            System.Threading.Tasks.TaskCreationOptions.LongRunning)));
+                            TaskCreationOptions.LongRunning)));
                         countStep++;
                         // Progress counts boot-order groups rather than VMs. With three groups it
                         // reads 33, 66 and then 100, using integer division. Groups are awaited
@@ -292,7 +292,7 @@ namespace rdrjob.Management
             // Somehow, hyperv not detect when vm is online. Need to sleep 2 minutes more, before start execution.
             if (server.ServerType == ServerType.hyperv)
             {
-                Logger.Information($"  [{vm.name}] ExecuteScripts(): hyperv detected delaying scripts for ({2})min");
+                Logger.Information($"  [{vm.name}] ExecuteScripts(): hyperv detected delaying scripts for (2)min");
                 // This fixed two-minute wait applies only to Hyper-V. It runs before the VM's own
                 // delay, so the two waits add up: a delay of 3 means about 5 minutes before the
                 // first script.
@@ -630,7 +630,7 @@ namespace rdrjob.Management
                             switch (_job.profile.server.ServerType)
                             {
                                 case ServerType.vmware:
-                                    Logger.Information($"  [{vm.name}] ReconfigureResources(moref={vm.vm_ref}, vmname={vm.name}, netmoref={network_ref}, netname={network_name}, nic_mac_addr={"*"}, nic_label={"*"}, mem_mb={vm.memory_mb}, num_cpu={vm.num_cpu}");
+                                    Logger.Information($"  [{vm.name}] ReconfigureResources(moref={vm.vm_ref}, vmname={vm.name}, netmoref={network_ref}, netname={network_name}, nic_mac_addr=*, nic_label=*, mem_mb={vm.memory_mb}, num_cpu={vm.num_cpu}");
                                     GetVMware.ReconfigureResources(vm.vm_ref, vm.name, network_ref, network_name, "*", "*", vm.memory_mb, vm.num_cpu);
                                     break;
                                 case ServerType.hyperv:

@@ -41,7 +41,7 @@ namespace rdrjob.Management
 
                         Interlocked.Increment(ref current);
                         // Integer division rounds down: 3 of 8 done gives 300 / 8 = 37 percent.
-                        currentStep.Progress = (int)((current * 100) / total);
+                        currentStep.Progress = (current * 100) / total;
                     });
 
                 // Any task that was cancelled or never finished fails the whole step before any
